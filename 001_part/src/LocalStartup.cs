@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal static class LocalStartup {
-    static readonly string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelvoTiaLocal");
+    static readonly string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LaoBanZhangLocal");
     static string config = Path.Combine(home, "data-path.txt");
     /// <summary>
     /// Returns the data folder, or null if the user closes the window without activating or

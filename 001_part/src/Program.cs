@@ -187,7 +187,7 @@ class AgencyWindow : Form
         using (WebClient client = new WebClient()) {
             client.Proxy = null; client.Encoding = Encoding.UTF8;
             try { string status = await client.DownloadStringTaskAsync(address + "api/status"); return StartupStatus.Validate(status, "0.8.23", demo ? "test" : "agency", "local"); }
-            catch { return false; }
+            catch (Exception e) when (e is WebException || !(e is InvalidOperationException)) { return false; }
         }
     }
 
