@@ -119,6 +119,7 @@ namespace Microsoft.Web.WebView2.Core {
             await view.Send("Browser.setDownloadBehavior", behavior, null);
             await view.Send("Target.setDiscoverTargets", new { discover = true }, null);
             await view.Send("Page.enable", new { });
+            await view.Send("Runtime.enable", new { });
             await view.Send("Runtime.addBinding", new { name = Binding });
             await view.Send("Page.addScriptToEvaluateOnNewDocument", new { source = "window.chrome=window.chrome||{};window.chrome.webview={postMessage:function(m){window." + Binding + "(String(m));}};" });
             await view.Intercept();
