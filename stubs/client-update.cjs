@@ -4,6 +4,7 @@
 'use strict';
 const fs = require('fs'), path = require('path'), crypto = require('crypto'), https = require('https');
 const [data, edition, action] = process.argv.slice(2), base = process.env.LBZ_UPDATE_URL;
+require('fs').readFileSync(0); // the client writes stdin; read it so that its write never meets a closed pipe
 const get = url => new Promise((resolve, reject) => https.get(url, res => {
   if (res.statusCode !== 200) { res.resume(); return reject(new Error('更新服务返回 ' + res.statusCode + '：' + url)); }
   const chunks = [];
