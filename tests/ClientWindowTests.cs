@@ -28,9 +28,8 @@ public class ClientWindowTests {
             Ui.Script(window, "location.reload()");
             Ui.Until(() => Ui.Script(window, "login.password.value") == "\"secret123\"", "登录未填回");
             new CredentialVault(Path.Combine(Ui.AppData, "LaoBanZhangAgencyDemo", "login-vault")).Forget("http://127.0.0.1:17941", "boss01");
-            Ui.Script(window, "location.reload()");
-            Thread.Sleep(2000);
-            Assert.Equal("\"\"", Ui.Script(window, "login.username.value"));
+            Ui.Script(window, "window.receiveCredentials = v => window.loaded = JSON.stringify(v); chrome.webview.postMessage('credentials:load')");
+            Ui.Until(() => Ui.Script(window, "window.loaded") == "\"[]\"", "登录未忘记");
         } finally { Ui.Close(window); }
     }
 
