@@ -48,6 +48,15 @@ public class SetupTests {
     }
 
     [Fact]
+    public void ADataPathThatHoldsTheBackupFolderStopsTheBackup() {
+        string pointer = Path.Combine(Ui.AppData, "LaoBanZhangLocal", "data-path.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(pointer));
+        File.WriteAllText(pointer, Ui.AppData);
+        try { Assert.Contains("资料路径无效", Assert.ThrowsAny<Exception>(() => UpgradeSafety.Backup(Ui.Temp())).Message); }
+        finally { File.Delete(pointer); }
+    }
+
+    [Fact]
     public void APayloadWithAFileThatDoesNotMatchItsManifestLeavesTheFolderAsItWas() {
         string dest = Ui.Temp();
         File.WriteAllText(Path.Combine(dest, "local.cjs"), "earlier");

@@ -78,6 +78,7 @@ class AgencyWindow : Form
                 info.UseShellExecute = false; info.CreateNoWindow = true; info.WorkingDirectory = root;
                 info.EnvironmentVariables["LBZ_DATA"] = dataPath;
                 info.EnvironmentVariables["PORT"] = "17941";
+                if (demoService != null) { try { if (!demoService.HasExited) { demoService.Kill(); demoService.WaitForExit(5000); } } catch { } }
                 demoService = Process.Start(info); bool ready = false;
                 for (int i = 0; i < 80; i++) { if (await DemoReady()) { ready = true; break; } await Task.Delay(200); }
                 if (!ready) throw new Exception("本地资料服务未启动，请检查17941端口和资料目录。");

@@ -113,9 +113,10 @@ public static class UpgradeSafety
             string source = Path.GetFullPath(raw);
             // Never recursively enumerate a filesystem root or the backup folder itself.
             string trimmed = source.TrimEnd('\\');
-            // Catches a pointer file that names a drive root, and any source inside the backup
-            // folder, which would otherwise copy into itself.
-            if (trimmed == Path.GetPathRoot(source).TrimEnd('\\') || source.StartsWith(backupRoot, StringComparison.OrdinalIgnoreCase))
+            // Catches a pointer file that names a drive root, any source inside the backup folder,
+            // and any source that holds the backup folder, which would otherwise copy into itself.
+            if (trimmed == Path.GetPathRoot(source).TrimEnd('\\') || source.StartsWith(backupRoot, StringComparison.OrdinalIgnoreCase)
+                || backupRoot.StartsWith(trimmed.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("资料路径无效，不能安全备份");
             // Each source goes to a numbered subfolder, so two sources with the same last folder
             // name cannot overwrite each other.
