@@ -54,7 +54,7 @@ class AgencyWindow : Form
     void CompleteProbe(bool success, string detail) {
         if (probeDone) return;
         probeDone = true;
-        File.WriteAllText(probeReport, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { success = success, detail = detail, version = "0.8.23", surface = "client" }));
+        File.WriteAllText(probeReport, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { success = success, detail = detail, version = AppBuild.Version, surface = "client" }));
         Environment.ExitCode = success ? 0 : 1;
         Close();
     }
@@ -97,7 +97,7 @@ class AgencyWindow : Form
         await web.EnsureCoreWebView2Async(environment, options);
         web.CoreWebView2.AddWebResourceRequestedFilter(address + "*", CoreWebView2WebResourceContext.All);
         web.CoreWebView2.WebResourceRequested += new EventHandler<CoreWebView2WebResourceRequestedEventArgs>(delegate (object sender, CoreWebView2WebResourceRequestedEventArgs e) {
-            if (e.Request.Uri.StartsWith(address, StringComparison.Ordinal)) e.Request.Headers.SetHeader("X-LBZ-Client-Version", "0.8.23");
+            if (e.Request.Uri.StartsWith(address, StringComparison.Ordinal)) e.Request.Headers.SetHeader("X-LBZ-Client-Version", AppBuild.Version);
         });
         web.CoreWebView2.NavigationCompleted += new EventHandler<CoreWebView2NavigationCompletedEventArgs>(delegate (object sender, CoreWebView2NavigationCompletedEventArgs e) {
             if (e.IsSuccess) { web.Visible = true; web.BringToFront(); loading.Visible = false; return; }
@@ -187,7 +187,7 @@ class AgencyWindow : Form
     async Task<bool> DemoReady() {
         using (WebClient client = new WebClient()) {
             client.Proxy = null; client.Encoding = Encoding.UTF8;
-            try { string status = await client.DownloadStringTaskAsync(address + "api/status"); return StartupStatus.Validate(status, "0.8.23", demo ? "test" : "agency", "local"); }
+            try { string status = await client.DownloadStringTaskAsync(address + "api/status"); return StartupStatus.Validate(status, AppBuild.Version, demo ? "test" : "agency", "local"); }
             catch (Exception e) when (e is WebException || !(e is InvalidOperationException)) { return false; }
         }
     }

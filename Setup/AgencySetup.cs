@@ -53,7 +53,7 @@ internal class AgencySetup : Form {
       await Task.Run(()=>{using(Stream payload=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))AgencyInstallEngine.Install(payload,dest,n=>((IProgress<int>)report).Report(n));});
       // The marker and version are written only after a verified install, so a failed run leaves
       // the folder claimable for retry.
-      File.WriteAllText(marker,Product);File.WriteAllText(Path.Combine(dest,"agency-package.txt"),"0.8.23");
+      File.WriteAllText(marker,Product);File.WriteAllText(Path.Combine(dest,"agency-package.txt"),AppBuild.Version);
       // Shortcut is created late-bound through the WScript.Shell COM object; a failure here still
       // reports install unfinished although files are in place.
       Type t=Type.GetTypeFromProgID("WScript.Shell");object shell=Activator.CreateInstance(t);object link=t.InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"老班长单机联网版.lnk")});
