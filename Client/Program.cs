@@ -135,8 +135,7 @@ class AgencyWindow : Form
                     if (!Uri.TryCreate(manifestUrl, UriKind.Absolute, out update) || update.Scheme != "https" || update.UserInfo != "" || update.AbsolutePath != "/") throw new Exception("更新服务地址无效");
                     string dataFolder = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LaoBanZhangLocal", "data-path.txt")).Trim();
                     Directory.CreateDirectory(dataFolder);
-                    string package = await LocalStartup.Command(root, "client-update.cjs", new[] { dataFolder, "local", "download" }, " ", manifestUrl);
-                    string installer = package;
+                    string installer = await LocalStartup.Command(root, "client-update.cjs", new[] { dataFolder, "local", "download" }, " ", manifestUrl);
                     if (!File.Exists(installer.Trim())) throw new Exception("更新包未准备好");
                     ProcessStartInfo startInfo = new ProcessStartInfo(installer.Trim(), "--upgrade \"" + root.TrimEnd('\\') + "\"");
                     startInfo.UseShellExecute = true; Process.Start(startInfo); this.Close();
